@@ -1,0 +1,114 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Text;
+
+using WCF_NamedPipeEnhLib;
+using Xunit;
+
+namespace Tests
+{
+    public class NamedPipeTests
+    {
+        static string NewName()
+        {
+            return "test-" + Guid.NewGuid().ToString("N");
+        }
+
+        static string ReadText(PipeStreamEnh stream, int count)
+        {
+            var buffer = new byte[count];
+            return Encoding.ASCII.GetString(buffer, 0, stream.Read(buffer, 0, count));
+        }
+
+        static void WriteText(PipeStreamEnh stream, string text)
+        {
+            stream.Write(Encoding.ASCII.GetBytes(text), 0, text.Length);
+        }
+
+        [Fact]
+        public void ServerWaitsForAClient()
+        {
+            string name = NewName();
+            var server = new NamedPipeServerStreamEnh(name, true);
+            var watch = Stopwatch.StartNew();
+            Assert.False(server.WaitForConnection(300));
+            Assert.InRange(watch.ElapsedMilliseconds, 250, 5000);
+
+            var client = new NamedPipeClientStreamEnh(name, true);
+            Assert.True(server.WaitForConnection(5000));
+            Assert.Equal(Process.GetCurrentProcess().MainModule.FileName, server.GetClientProcessPath());
+        }
+
+        [Fact]
+        public void MessagesGoBothWaysWhole()
+        {
+            string name = NewName();
+            var server = new NamedPipeServerStreamEnh(name, true);
+            var client = new NamedPipeClientStreamEnh(name, true);
+            Assert.True(server.WaitForConnection(5000));
+
+            WriteText(client, "first");
+            WriteText(client, "second!");
+            Assert.Equal(5, server.GetPendingMessageSize());
+            Assert.Equal("first", ReadText(server, 100));
+            Assert.Equal(7, server.GetPendingMessageSize());
+            Assert.Equal(234, Assert.Throws<IOException>(() => ReadText(server, 3)).HResult);
+
+            WriteText(server, "reply");
+            Assert.Equal("reply", ReadText(client, 100));
+            Assert.Equal(0, client.GetPendingMessageSize());
+        }
+
+        [Fact]
+        public void BytesFlowAsAStream()
+        {
+            string name = NewName();
+            var server = new NamedPipeServerStreamEnh(name);
+            var client = new NamedPipeClientStreamEnh(name);
+            Assert.True(server.WaitForConnection(5000));
+            WriteText(server, "abc");
+            WriteText(server, "def");
+            var received = new StringBuilder();
+            while (received.Length < 6)
+                received.Append(ReadText(client, 100));
+            Assert.Equal("abcdef", received.ToString());
+            WriteText(client, "xyz");
+            Assert.Equal("xyz", ReadText(server, 3));
+            Assert.Equal(0, server.GetPendingMessageSize());
+            Assert.Throws<Exception>(() => new NamedPipeClientStreamEnh(name, true));
+        }
+
+        [Fact]
+        public void ReadsTimeOutAndBadArgumentsAreRefused()
+        {
+            string name = NewName();
+            var server = new NamedPipeServerStreamEnh(name, true);
+            var client = new NamedPipeClientStreamEnh(name, true);
+            Assert.True(server.WaitForConnection(5000));
+            client.ReadTimeout = 200;
+            Assert.Equal(200, client.ReadTimeout);
+            Assert.Throws<TimeoutException>(() => ReadText(client, 10));
+            Assert.Throws<ArgumentOutOfRangeException>(() => client.Read(new byte[10], 1, 5));
+            Assert.Throws<ArgumentOutOfRangeException>(() => client.Write(new byte[10], 1, 5));
+            Assert.Throws<ArgumentException>(() => new NamedPipeServerStreamEnh(@"bad\name"));
+            Assert.StartsWith("Failed to open pipe!", Assert.Throws<Exception>(() => new NamedPipeClientStreamEnh(NewName())).Message);
+        }
+
+        [Fact]
+        public void DisconnectingFreesTheInstanceForTheNextClient()
+        {
+            string name = NewName();
+            var server = new NamedPipeServerStreamEnh(name, true);
+            var first = new NamedPipeClientStreamEnh(name, true);
+            Assert.True(server.WaitForConnection(5000));
+            server.DisconnectClient();
+            Assert.Throws<IOException>(() => ReadText(first, 10));
+
+            var second = new NamedPipeClientStreamEnh(name, true);
+            Assert.True(server.WaitForConnection(5000));
+            WriteText(second, "again");
+            Assert.Equal("again", ReadText(server, 10));
+        }
+    }
+}

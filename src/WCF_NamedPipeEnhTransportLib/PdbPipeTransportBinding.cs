@@ -2,6 +2,7 @@ using System.Linq;
 using System.ServiceModel.Channels;
 using System.Configuration;
 using System.ServiceModel;
+using System.ServiceModel.Configuration;
 
 namespace WCF_NamedPipeEnhTransportLib
 {
@@ -89,7 +90,7 @@ namespace WCF_NamedPipeEnhTransportLib
             // name attribute from the XML and pass it to this constructor. The code below
             // accesses the value of the PdbPipeTransportBinding configuration element in the
             // config file and applies it to the currently instantiated binding element.            
-            var section = (PdbPipeTransportBindingCollectionElement)ConfigurationManager.GetSection(@"system.serviceModel/bindings/PdbPipeTransportBinding");
+            var section = (PdbPipeTransportBindingCollectionElement)((BindingsSection)ConfigurationManager.GetSection(@"system.serviceModel/bindings"))["PdbPipeTransportBinding"];
             // The lookup is by name; a missing entry gives null here rather than an exception, so
             // it is checked explicitly below.
             PdbPipeTransportBindingConfigurationElement element = section.Bindings[configurationName];

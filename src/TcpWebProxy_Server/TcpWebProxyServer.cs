@@ -21,8 +21,8 @@ namespace TcpWebProxy_Server
         /// <summary>
         /// Every wait stays well under the client's five-minute HttpClient timeout.
         /// </summary>
-        public static TimeSpan AcceptWait = TimeSpan.FromSeconds(20);
-        public static TimeSpan ReceiveWait = TimeSpan.FromSeconds(20);
+        protected static readonly TimeSpan m_AcceptWait = TimeSpan.FromSeconds(20);
+        protected static readonly TimeSpan m_ReceiveWait = TimeSpan.FromSeconds(20);
 
         /// <summary>
         /// One side of a connection. All fields are guarded by the static m_Lock.
@@ -65,7 +65,7 @@ namespace TcpWebProxy_Server
         public async Task<Guid> AcceptAsync(string description, int port)
         {
             var key = new Listener() { Description = description, Port = port };
-            return await WaitAsync(AcceptWait, Guid.Empty, () =>
+            return await WaitAsync(m_AcceptWait, Guid.Empty, () =>
             {
                 ListenerEntry entry;
                 if (!m_Listeners.TryGetValue(key, out entry))
@@ -78,11 +78,7 @@ namespace TcpWebProxy_Server
                 listener.LastActiveTime = DateTime.UtcNow;
                 entry.Listener = listener;
 
-                Guid socketID;
-                if (entry.PendingAccepts.Count > 0)
-                    socketID = entry.PendingAccepts.Dequeue();
-                else
-                    socketID = Guid.Empty;
+                Guid socketID = entry.PendingAccepts.Count > 0 ? entry.PendingAccepts.Dequeue() : Guid.Empty;
                 return Tuple.Create(socketID != Guid.Empty, socketID);
             });
         }
@@ -131,7 +127,7 @@ namespace TcpWebProxy_Server
 
             // Null Data with Sequence 0 is filler; null Data with a non-zero Sequence tells the
             // caller that the connection is closed.
-            return await WaitAsync(ReceiveWait, new Packet(), () =>
+            return await WaitAsync(m_ReceiveWait, new Packet(), () =>
             {
                 if (socket.Packets.Count > 0)
                     return Tuple.Create(true, socket.Packets.Dequeue());

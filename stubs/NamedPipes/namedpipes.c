@@ -352,14 +352,14 @@ HANDLE CreateFile(const uint16_t *fileName, DWORD access, DWORD shareMode, void 
     /* The server's pipe type decides: a message pipe is a SOCK_SEQPACKET socket, and a socket of
        the other type is refused like a missing one. */
     int message, fd = -1;
-    for (message = 1; message >= 0 && fd < 0; message--) {
+    for (message = 1; message >= 0; message--) {
         fd = socket(AF_UNIX, (message ? SOCK_SEQPACKET : SOCK_STREAM) | SOCK_CLOEXEC, 0);
-        if (fd >= 0 && connect(fd, (struct sockaddr *)&addr, addrLen) < 0) {
+        if (fd >= 0 && connect(fd, (struct sockaddr *)&addr, addrLen) == 0)
+            break;
+        if (fd >= 0)
             close(fd);
-            fd = -1;
-        }
+        fd = -1;
     }
-    message++;
     if (fd < 0) {
         errno = ERROR_FILE_NOT_FOUND;
         return INVALID_HANDLE_VALUE;

@@ -293,6 +293,48 @@ namespace Tests
         }
 
         [Fact]
+        public async Task LargeConcurrentSendsAllArriveBeforeTheClose()
+        {
+            var client = new TcpWebProxyClient(m_Servers.OpenUrl);
+            var accept = client.AcceptAsync("large", 1);
+            await PublishAsync("large", 1);
+            var socketID = await client.ConnectAsync(new Listener() { Description = "large", Port = 1 });
+            var random = new Random(1);
+            long sent = 0;
+            for (int round = 0; round < 25; round++)
+            {
+                var sizes = Enumerable.Range(0, 4).Select(i => random.Next(1, 64 * 1024)).ToArray();
+                var sends = Task.WhenAll(sizes.Select(size => client.SendAsync(socketID, new byte[size])));
+                Assert.Same(sends, await Task.WhenAny(sends, Task.Delay(30000)));
+                await sends;
+                sent += sizes.Sum();
+            }
+            await client.CloseAsync(socketID);
+
+            var peerID = await accept;
+            long received = 0;
+            Packet packet;
+            while ((packet = await client.ReceiveAsync(peerID)).Data != null)
+                received += packet.Data.Length;
+            Assert.Equal(sent, received);
+            Assert.NotEqual(0u, packet.Sequence);
+        }
+
+        [Fact]
+        public async Task ConnectionToAnUnreachablePublishedServerEnds()
+        {
+            int deadPort = ProxyServers.FreePort();
+            using (new ServerConnector(m_Servers.OpenUrl, "dead", deadPort, "127.0.0.1"))
+            {
+                await PublishAsync("dead", deadPort);
+                int listenPort = ProxyServers.FreePort();
+                new ClientConnector(m_Servers.OpenUrl, "dead", deadPort, listenPort, IPAddress.Loopback);
+                using (var local = new TcpClient("127.0.0.1", listenPort))
+                    Assert.Equal("", await ReadAtLeastAsync(local.GetStream(), 1));
+            }
+        }
+
+        [Fact]
         public async Task ProxySocketSendsAndReceives()
         {
             var echo = new EchoServer();

@@ -170,6 +170,8 @@ namespace TcpWebProxy_Client
               {
                 DebugHelp.StdException(log, ex, "Unable to start server handler");
                 handler.Dispose();
+                // The caller's connection ends just as when the server closes it.
+                await proxyClient.CloseAsync(socketID);
               }
             }
           }

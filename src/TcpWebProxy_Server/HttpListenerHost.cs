@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Net;
 using System.Net.Http;
 using System.Reflection;
@@ -64,7 +65,17 @@ namespace TcpWebProxy_Server
             {
                 using (var request = new HttpRequestMessage(new HttpMethod(context.Request.HttpMethod), context.Request.Url))
                 {
-                    request.Content = new StreamContent(context.Request.InputStream);
+                    // Web API stops reading once the body it expects is complete, but the listener
+                    // closes the connection when the response goes out, which would cut off the
+                    // rest of a chunked request, such as its last chunk. So the whole body is read
+                    // first.
+                    var requestBody = new MemoryStream();
+                    var buffer = new byte[4096];
+                    int count;
+                    while ((count = await ReadAsync(context.Request.InputStream, buffer)) > 0)
+                        requestBody.Write(buffer, 0, count);
+                    requestBody.Position = 0;
+                    request.Content = new StreamContent(requestBody);
                     foreach (string name in context.Request.Headers)
                     {
                         var values = context.Request.Headers.GetValues(name);
@@ -98,6 +109,29 @@ namespace TcpWebProxy_Server
             {
                 context.Response.Close();
             }
+        }
+
+        /// <summary>
+        /// Reads through BeginRead with a callback of its own. Mono's chunked request stream reports
+        /// its last, empty read as completed synchronously though it completes later, so
+        /// Stream.ReadAsync never sees it end; and a blocking Read would hold a pool thread that the
+        /// read's own completion may need.
+        /// </summary>
+        protected static Task<int> ReadAsync(Stream stream, byte[] buffer)
+        {
+            var read = new TaskCompletionSource<int>();
+            stream.BeginRead(buffer, 0, buffer.Length, result =>
+            {
+                try
+                {
+                    read.TrySetResult(stream.EndRead(result));
+                }
+                catch (Exception ex)
+                {
+                    read.TrySetException(ex);
+                }
+            }, null);
+            return read.Task;
         }
 
         private static readonly ILog log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);

@@ -126,7 +126,8 @@ namespace TcpWebProxy_Server
                 socket = GetSocket(socketID);
 
             // Null Data with Sequence 0 is filler; null Data with a non-zero Sequence tells the
-            // caller that the connection is closed.
+            // caller that the connection is closed. BSON carries no unsigned values, so that
+            // Sequence stays within int.
             return await WaitAsync(m_ReceiveWait, new Packet(), () =>
             {
                 if (socket.Packets.Count > 0)
@@ -136,7 +137,7 @@ namespace TcpWebProxy_Server
 
                 socket.bCloseDelivered = true;
                 RemoveIfDone(socket);
-                return Tuple.Create(true, new Packet() { Data = null, Sequence = uint.MaxValue });
+                return Tuple.Create(true, new Packet() { Data = null, Sequence = int.MaxValue });
             });
         }
 

@@ -2,7 +2,10 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
 
+using CmnGeneral;
 using WCF_NamedPipeEnhLib;
 using Xunit;
 
@@ -109,6 +112,50 @@ namespace Tests
             Assert.True(server.WaitForConnection(5000));
             WriteText(second, "again");
             Assert.Equal("again", ReadText(server, 10));
+        }
+
+        [Fact]
+        public void DisposeClosesThePipeAtOnce()
+        {
+            string name = NewName();
+            var server = new NamedPipeServerStreamEnh(name, true);
+            var client = new NamedPipeClientStreamEnh(name, true);
+            Assert.True(server.WaitForConnection(5000));
+            server.ReadTimeout = 5000;
+            client.Dispose();
+            Assert.Throws<IOException>(() => ReadText(server, 10));
+            server.Dispose();
+            Assert.Throws<Exception>(() => new NamedPipeClientStreamEnh(name, true));
+        }
+
+        [Fact]
+        public void ReadAndWriteOnTwoThreadsKeepTheirData()
+        {
+            string name = NewName();
+            var server = new NamedPipeServerStreamEnh(name, true);
+            var client = new NamedPipeClientStreamEnh(name, true);
+            Assert.True(server.WaitForConnection(5000));
+            server.ReadTimeout = 5000;
+            var pending = Task.Factory.StartNew(() => ReadText(server, 100), TaskCreationOptions.LongRunning);
+            Thread.Sleep(300);
+            WriteText(server, "world");
+            Assert.Equal("world", ReadText(client, 100));
+            WriteText(client, "hello");
+            Assert.Equal("hello", pending.Result);
+
+            // A read waiting on another thread ends when its stream is disposed, and takes nothing
+            // from a pipe opened after it.
+            pending = Task.Factory.StartNew(() => ReadText(server, 100), TaskCreationOptions.LongRunning);
+            Thread.Sleep(300);
+            server.Dispose();
+            string otherName = NewName();
+            var other = new NamedPipeServerStreamEnh(otherName, true);
+            var otherClient = new NamedPipeClientStreamEnh(otherName, true);
+            Assert.True(other.WaitForConnection(5000));
+            other.ReadTimeout = 5000;
+            WriteText(otherClient, "mine");
+            Assert.Equal("mine", ReadText(other, 100));
+            Assert.Throws<IOException>(() => pending.WaitAndUnwrapException());
         }
     }
 }

@@ -308,16 +308,24 @@ namespace WCF_NamedPipeEnhLib
         }
 
         /// <summary>
-        /// Only the finalizer closes the handle; Dispose is not overridden, so the handle lives
-        /// until finalization.
+        /// Closes the handle of a stream that was never disposed.
         /// </summary>
         ~PipeStreamEnh()
+        {
+            Dispose(false);
+        }
+
+        /// <summary>
+        /// Closes the handle, so the peer sees the pipe end at once.
+        /// </summary>
+        protected override void Dispose(bool disposing)
         {
             if (IntPtr.Zero != m_hPipe)
             {
                 CloseHandle(m_hPipe);
                 m_hPipe = IntPtr.Zero;
             }
+            base.Dispose(disposing);
         }
         #endregion
 

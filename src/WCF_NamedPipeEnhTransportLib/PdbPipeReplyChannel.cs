@@ -14,7 +14,7 @@ namespace WCF_NamedPipeEnhTransportLib
     /// its RequestContext. Receiving ends when the client closes the pipe; until then, closing the
     /// channel hands the pipe back to the listener.
     /// </summary>
-    public class PdbPipeReplyChannel : ChannelBase, IReplyChannel
+    public class PdbPipeReplyChannel : ChannelBase, IReplyChannel, IDisposable
     {
         protected PdbPipeReplyChannelListener m_Listener;
         protected NamedPipeServerStreamEnh m_Stream;
@@ -118,7 +118,7 @@ namespace WCF_NamedPipeEnhTransportLib
         public void Reply(Message message)
         {
             lock (m_Stream)
-                PdbPipeReplyChannelListener.WriteMessage(m_Stream, message, m_Listener.Encoder, m_Listener.BufferManager, m_Listener.MaxReceivedMessageSize);
+                PdbPipeReplyChannelListener.WriteMessage(m_Stream, message, m_Listener.Encoder);
         }
 
         protected override void OnOpen(TimeSpan timeout)
@@ -144,6 +144,14 @@ namespace WCF_NamedPipeEnhTransportLib
             m_Listener.Release(m_Stream, true);
         }
 
+        /// <summary>
+        /// A channel that is dropped unused, as when the dispatcher stops, closes its pipe.
+        /// </summary>
+        public void Dispose()
+        {
+            Abort();
+        }
+
         protected override IAsyncResult OnBeginClose(TimeSpan timeout, AsyncCallback callback, object state)
         {
             OnClose(timeout);
@@ -162,6 +170,7 @@ namespace WCF_NamedPipeEnhTransportLib
     {
         protected PdbPipeReplyChannel m_Channel;
         protected Message m_Request;
+        protected bool m_bReplied;
 
         public PdbPipeRequestContext(PdbPipeReplyChannel channel, Message request)
         {
@@ -176,12 +185,13 @@ namespace WCF_NamedPipeEnhTransportLib
 
         public override void Reply(Message message)
         {
+            m_bReplied = true;
             m_Channel.Reply(message);
         }
 
         public override void Reply(Message message, TimeSpan timeout)
         {
-            m_Channel.Reply(message);
+            Reply(message);
         }
 
         public override IAsyncResult BeginReply(Message message, AsyncCallback callback, object state)
@@ -199,16 +209,24 @@ namespace WCF_NamedPipeEnhTransportLib
             ((Task<bool>)result).WaitAndUnwrapException();
         }
 
+        /// <summary>
+        /// A request that is closed or aborted without a reply, such as a one-way call, still ends
+        /// the client's request, with an empty reply, while its channel is open.
+        /// </summary>
         public override void Abort()
         {
+            Close();
         }
 
         public override void Close()
         {
+            if (!m_bReplied && m_Channel.State == CommunicationState.Opened)
+                Reply(Message.CreateMessage(m_Request.Version, (string)null));
         }
 
         public override void Close(TimeSpan timeout)
         {
+            Close();
         }
     }
 }

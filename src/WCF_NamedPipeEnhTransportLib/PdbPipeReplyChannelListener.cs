@@ -66,19 +66,14 @@ namespace WCF_NamedPipeEnhTransportLib
         }
 
         /// <summary>
-        /// Writes the message as one pipe message.
+        /// Writes the message as one pipe message of its encoded length. A message larger than the
+        /// reader allows fails at the reader, with IOException.
         /// </summary>
-        public static void WriteMessage(PipeStreamEnh stream, Message message, MessageEncoder encoder, BufferManager bufferManager, int maxMessageSize)
+        public static void WriteMessage(PipeStreamEnh stream, Message message, MessageEncoder encoder)
         {
-            ArraySegment<byte> data = encoder.WriteMessage(message, maxMessageSize, bufferManager);
-            try
-            {
-                stream.Write(data.Array, 0, data.Count);
-            }
-            finally
-            {
-                bufferManager.ReturnBuffer(data.Array);
-            }
+            var data = new MemoryStream();
+            encoder.WriteMessage(message, data);
+            stream.Write(data.GetBuffer(), 0, (int)data.Length);
         }
 
         /// <summary>
@@ -107,7 +102,8 @@ namespace WCF_NamedPipeEnhTransportLib
                     if (m_Connected.Count > 0)
                         return new PdbPipeReplyChannel(this, m_Connected.Dequeue());
                 }
-                if (!m_Pending.WaitForConnection(50))
+                // A close of the listener ends the wait too.
+                if (!m_Pending.WaitForConnection(50) || State != CommunicationState.Opened)
                     continue;
 
                 var stream = m_Pending;
@@ -124,14 +120,14 @@ namespace WCF_NamedPipeEnhTransportLib
 
         /// <summary>
         /// Takes back the pipe of a closed channel: it waits for its client's next request, unless
-        /// the client has gone or the listener is closing.
+        /// the client has gone or the listener is closing, when the pipe is closed.
         /// </summary>
         public void Release(NamedPipeServerStreamEnh stream, bool bClientGone)
         {
             lock (m_Connected)
             {
                 if (bClientGone || State != CommunicationState.Opened)
-                    stream.DisconnectClient();
+                    stream.Dispose();
                 else
                     m_Connected.Enqueue(stream);
             }
@@ -199,15 +195,15 @@ namespace WCF_NamedPipeEnhTransportLib
         }
 
         /// <summary>
-        /// Lets the waiting clients go; the server instances' handles are released when they are
-        /// finalized.
+        /// Lets the waiting clients go and closes every server instance, so the pipe name is free.
         /// </summary>
         protected override void OnClose(TimeSpan timeout)
         {
             lock (m_Connected)
             {
                 while (m_Connected.Count > 0)
-                    m_Connected.Dequeue().DisconnectClient();
+                    m_Connected.Dequeue().Dispose();
+                m_Pending.Dispose();
             }
         }
 

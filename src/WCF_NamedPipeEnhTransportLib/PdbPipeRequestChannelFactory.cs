@@ -78,7 +78,7 @@ namespace WCF_NamedPipeEnhTransportLib
             {
                 lock (m_Stream)
                 {
-                    PdbPipeReplyChannelListener.WriteMessage(m_Stream, message, m_Factory.Encoder, m_Factory.BufferManager, m_Factory.MaxReceivedMessageSize);
+                    PdbPipeReplyChannelListener.WriteMessage(m_Stream, message, m_Factory.Encoder);
                     m_Stream.ReadTimeout = PdbPipeReplyChannelListener.ToTimeoutMs(timeout);
                     return PdbPipeReplyChannelListener.ReadMessage(m_Stream, m_Factory.Encoder, m_Factory.BufferManager, m_Factory.MaxReceivedMessageSize);
                 }
@@ -131,15 +131,17 @@ namespace WCF_NamedPipeEnhTransportLib
         }
 
         /// <summary>
-        /// The pipe's handle is released when the stream is finalized.
+        /// Closes the pipe, so the service sees its client leave.
         /// </summary>
         protected override void OnClose(TimeSpan timeout)
         {
-            m_Stream = null;
+            OnAbort();
         }
 
         protected override void OnAbort()
         {
+            if (m_Stream != null)
+                m_Stream.Dispose();
             m_Stream = null;
         }
 

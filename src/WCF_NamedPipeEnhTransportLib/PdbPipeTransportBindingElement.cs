@@ -29,12 +29,14 @@ namespace WCF_NamedPipeEnhTransportLib
         }
 
         /// <summary>
-        /// Copy constructor used by Clone; the restriction string is shared, which is fine because
-        /// strings are immutable.
+        /// Copy constructor used by Clone: the base copies the transport settings, such as
+        /// MaxReceivedMessageSize; the restriction string is shared, which is fine because strings
+        /// are immutable.
         /// </summary>
         public PdbPipeTransportBindingElement(PdbPipeTransportBindingElement other)
-            : this(other.m_RestrictClientsDir)
+            : base(other)
         {
+            m_RestrictClientsDir = other.m_RestrictClientsDir;
         }
 
         /// <summary>

@@ -53,6 +53,7 @@ typedef struct {
 #define ERROR_PIPE_NOT_CONNECTED 233
 #define ERROR_MORE_DATA 234
 #define ERROR_PIPE_CONNECTED 535
+#define ERROR_OPERATION_ABORTED 995
 #define ERROR_IO_INCOMPLETE 996
 #define ERROR_IO_PENDING 997
 
@@ -68,6 +69,7 @@ typedef struct {
     DWORD bytes;
     int err;
     int done;
+    pthread_t thread;    /* the thread that started it, which alone can cancel it */
 } OP;
 
 typedef struct {
@@ -204,16 +206,25 @@ static void finish_op(OBJ *event)
     event->signaled = 1;
 }
 
-/* Polls for the event's operation until it finishes or timeoutMs runs out; returns 1 when done. */
+/*
+ * Polls for the event's operation until it finishes or timeoutMs runs out; returns 1 when done.
+ * Each try holds the lock, so a CloseHandle on another thread ends the operation between tries.
+ */
 static int run_op(OBJ *event, DWORD timeoutMs)
 {
     struct timespec start, now;
     clock_gettime(CLOCK_MONOTONIC, &start);
     while (1) {
-        if (try_op(&event->op)) {
+        pthread_mutex_lock(&g_lock);
+        int done = event->op.done || try_op(&event->op);
+        if (done && !event->op.done)
             finish_op(event);
+        OBJ *pipe = &g_objs[event->op.pipe];
+        struct pollfd pfd;
+        pfd.fd = event->op.kind == OP_CONNECT ? g_listeners[pipe->listener].fd : pipe->fd;
+        pthread_mutex_unlock(&g_lock);
+        if (done)
             return 1;
-        }
         int remaining = -1;
         if (timeoutMs != INFINITE) {
             clock_gettime(CLOCK_MONOTONIC, &now);
@@ -222,9 +233,6 @@ static int run_op(OBJ *event, DWORD timeoutMs)
                 return 0;
             remaining = (int)(timeoutMs - elapsed);
         }
-        OBJ *pipe = &g_objs[event->op.pipe];
-        struct pollfd pfd;
-        pfd.fd = event->op.kind == OP_CONNECT ? g_listeners[pipe->listener].fd : pipe->fd;
         pfd.events = event->op.kind == OP_WRITE ? POLLOUT : POLLIN;
         pfd.revents = 0;
         /* Short slices, so a socket that another call closes is noticed. */
@@ -235,20 +243,25 @@ static int run_op(OBJ *event, DWORD timeoutMs)
 /* Runs an operation at once when it can, or leaves it pending on the overlapped event. */
 static BOOL start_op(HANDLE h, int kind, void *buf, DWORD len, DWORD *transferred, OVERLAPPED *ov)
 {
+    pthread_mutex_lock(&g_lock);
     OBJ *pipe = lookup(h, T_PIPE);
     OBJ *event = ov ? lookup(ov->hEvent, T_EVENT) : NULL;
-    if (!pipe || !event)
+    if (!pipe || !event) {
+        pthread_mutex_unlock(&g_lock);
         return fail(ERROR_INVALID_HANDLE);
+    }
     memset(&event->op, 0, sizeof(OP));
     event->op.kind = kind;
     event->op.pipe = (int)((intptr_t)h - HANDLE_BASE);
     event->op.ov = ov;
     event->op.buf = buf;
     event->op.len = len;
+    event->op.thread = pthread_self();
     event->signaled = 0;
     if (try_op(&event->op)) {
         finish_op(event);
         event->op.kind = OP_NONE;
+        pthread_mutex_unlock(&g_lock);
         if (transferred)
             *transferred = event->op.bytes;
         if (kind == OP_CONNECT)
@@ -256,6 +269,7 @@ static BOOL start_op(HANDLE h, int kind, void *buf, DWORD len, DWORD *transferre
         return event->op.err ? fail(event->op.err) : 1;
     }
     ov->Internal = STATUS_PENDING;
+    pthread_mutex_unlock(&g_lock);
     return fail(ERROR_IO_PENDING);
 }
 
@@ -447,7 +461,8 @@ BOOL CancelIo(HANDLE h)
     int index = (int)((intptr_t)h - HANDLE_BASE);
     pthread_mutex_lock(&g_lock);
     for (int i = 0; i < MAX_HANDLES; i++)
-        if (g_objs[i].type == T_EVENT && g_objs[i].op.kind != OP_NONE && g_objs[i].op.pipe == index)
+        if (g_objs[i].type == T_EVENT && g_objs[i].op.kind != OP_NONE && g_objs[i].op.pipe == index &&
+            pthread_equal(g_objs[i].op.thread, pthread_self()))
             g_objs[i].op.kind = OP_NONE;
     pthread_mutex_unlock(&g_lock);
     return 1;
@@ -485,6 +500,13 @@ BOOL CloseHandle(HANDLE h)
     OBJ *obj = &g_objs[i];
     if (obj->fd >= 0)
         close(obj->fd);
+    obj->fd = -1;
+    /* Operations that other threads wait for on a closed pipe end as aborted. */
+    for (int e = 0; e < MAX_HANDLES; e++)
+        if (g_objs[e].type == T_EVENT && g_objs[e].op.kind != OP_NONE && !g_objs[e].op.done && g_objs[e].op.pipe == i) {
+            g_objs[e].op.err = ERROR_OPERATION_ABORTED;
+            finish_op(&g_objs[e]);
+        }
     if (obj->type == T_SERVER && --g_listeners[obj->listener].refs == 0)
         close(g_listeners[obj->listener].fd);
     obj->type = T_FREE;

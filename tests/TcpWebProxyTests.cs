@@ -334,6 +334,64 @@ namespace Tests
             }
         }
 
+        static int Serve(Func<TcpClient, Task> handle)
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            Task.Run(async () =>
+            {
+                while (true)
+                {
+                    var client = await listener.AcceptTcpClientAsync();
+                    Task.Run(() => handle(client));
+                }
+            });
+            return ((IPEndPoint)listener.LocalEndpoint).Port;
+        }
+
+        [Fact]
+        public async Task DataSentJustBeforeACloseArrives()
+        {
+            int greeter = Serve(async client =>
+            {
+                using (client)
+                    await client.GetStream().WriteAsync(Encoding.ASCII.GetBytes("HELLO\n"), 0, 6);
+            });
+            var notes = new List<string>();
+            int collector = Serve(async client =>
+            {
+                using (client)
+                {
+                    var note = await new StreamReader(client.GetStream()).ReadToEndAsync();
+                    lock (notes)
+                        notes.Add(note);
+                }
+            });
+            using (new ServerConnector(m_Servers.OpenUrl, "greeter", greeter, "127.0.0.1"))
+            using (new ServerConnector(m_Servers.OpenUrl, "collector", collector, "127.0.0.1"))
+            {
+                await PublishAsync("greeter", greeter);
+                await PublishAsync("collector", collector);
+                int greeterListen = ProxyServers.FreePort(), collectorListen = ProxyServers.FreePort();
+                new ClientConnector(m_Servers.OpenUrl, "greeter", greeter, greeterListen, IPAddress.Loopback);
+                new ClientConnector(m_Servers.OpenUrl, "collector", collector, collectorListen, IPAddress.Loopback);
+
+                var expected = new List<string>();
+                for (int i = 0; i < 20; i++)
+                {
+                    using (var local = new TcpClient("127.0.0.1", greeterListen))
+                        Assert.Equal("HELLO\n", await ReadAtLeastAsync(local.GetStream(), 7));
+                    expected.Add("note " + i + "\n");
+                    using (var local = new TcpClient("127.0.0.1", collectorListen))
+                        local.GetStream().Write(Encoding.ASCII.GetBytes(expected[i]), 0, expected[i].Length);
+                }
+                for (int i = 0; i < 300 && notes.Count < 20; i++)
+                    await Task.Delay(100);
+                lock (notes)
+                    Assert.Equal(expected.OrderBy(note => note), notes.OrderBy(note => note));
+            }
+        }
+
         [Fact]
         public async Task ProxySocketSendsAndReceives()
         {

@@ -221,6 +221,23 @@ namespace TcpWebProxy_Client
                     "[{0}] Proxy connection closed gracefully.",
                     m_HandlerName
                   );
+
+                  // Another pending receive may already hold data sent before the close, and its
+                  // answer can come back later. Those receives are awaited and their data written
+                  // in sequence order first; a failed one carries no data.
+                  for( int i = 1; i < handlers.Length; i++ )
+                  {
+                    if( handlers[i] == null )
+                      continue;
+                    await Task.WhenAny(handlers[i]);
+                    if( handlers[i].Status == TaskStatus.RanToCompletion && handlers[i].Result.Data != null )
+                      proxyBufferMap.Add(handlers[i].Result.Sequence, handlers[i].Result.Data);
+                  }
+                  while( proxyBufferMap.TryGetValue(nextSequence, out proxyData) )
+                  {
+                    await m_LocalWriteAsync(proxyData);
+                    nextSequence++;
+                  }
                   return;
                 }
 

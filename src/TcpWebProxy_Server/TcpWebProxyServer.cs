@@ -121,13 +121,15 @@ namespace TcpWebProxy_Server
 
         public async Task<Packet> ReceiveAsync(Guid socketID)
         {
-            VirtualSocket socket;
-            lock (m_Lock)
-                socket = GetSocket(socketID);
-
             // Null Data with Sequence 0 is filler; null Data with a non-zero Sequence tells the
             // caller that the connection is closed. BSON carries no unsigned values, so that
-            // Sequence stays within int.
+            // Sequence stays within int. A socket no longer known belongs to a pair forgotten after
+            // its close, so a receive that comes later is answered the same way.
+            VirtualSocket socket;
+            lock (m_Lock)
+                if (!m_Sockets.TryGetValue(socketID, out socket))
+                    return new Packet() { Data = null, Sequence = int.MaxValue };
+
             return await WaitAsync(m_ReceiveWait, new Packet(), () =>
             {
                 if (socket.Packets.Count > 0)

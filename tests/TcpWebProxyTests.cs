@@ -146,27 +146,35 @@ namespace Tests
 
         public EchoServer()
         {
+            Port = Serve(async client =>
+            {
+                lock (Clients)
+                    Clients.Add(client);
+                var stream = client.GetStream();
+                var buffer = new byte[4096];
+                int count;
+                while ((count = await stream.ReadAsync(buffer, 0, buffer.Length)) > 0)
+                    await stream.WriteAsync(buffer, 0, count);
+                ClientClosed.TrySetResult(true);
+            });
+        }
+
+        /// <summary>
+        /// Starts a loopback server that hands each accepted client to handle, and returns its port.
+        /// </summary>
+        public static int Serve(Func<TcpClient, Task> handle)
+        {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
-            Port = ((IPEndPoint)listener.LocalEndpoint).Port;
             Task.Run(async () =>
             {
                 while (true)
                 {
                     var client = await listener.AcceptTcpClientAsync();
-                    lock (Clients)
-                        Clients.Add(client);
-                    Task.Run(async () =>
-                    {
-                        var stream = client.GetStream();
-                        var buffer = new byte[4096];
-                        int count;
-                        while ((count = await stream.ReadAsync(buffer, 0, buffer.Length)) > 0)
-                            await stream.WriteAsync(buffer, 0, count);
-                        ClientClosed.TrySetResult(true);
-                    });
+                    Task.Run(() => handle(client));
                 }
             });
+            return ((IPEndPoint)listener.LocalEndpoint).Port;
         }
     }
 
@@ -334,31 +342,16 @@ namespace Tests
             }
         }
 
-        static int Serve(Func<TcpClient, Task> handle)
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            Task.Run(async () =>
-            {
-                while (true)
-                {
-                    var client = await listener.AcceptTcpClientAsync();
-                    Task.Run(() => handle(client));
-                }
-            });
-            return ((IPEndPoint)listener.LocalEndpoint).Port;
-        }
-
         [Fact]
         public async Task DataSentJustBeforeACloseArrives()
         {
-            int greeter = Serve(async client =>
+            int greeter = EchoServer.Serve(async client =>
             {
                 using (client)
                     await client.GetStream().WriteAsync(Encoding.ASCII.GetBytes("HELLO\n"), 0, 6);
             });
             var notes = new List<string>();
-            int collector = Serve(async client =>
+            int collector = EchoServer.Serve(async client =>
             {
                 using (client)
                 {

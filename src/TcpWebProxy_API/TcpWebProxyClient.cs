@@ -72,7 +72,7 @@ namespace TcpWebProxy_API
 				HttpClient httpClient;
 
 				using (new Profiler("Creating a new HttpClient", 250))
-					httpClient = new HttpClient();
+					httpClient = new HttpClient(new BufferingHandler());
 				// A call running past five minutes surfaces as TaskCanceledException, which each
 				// API method turns into a TimeoutException.
 				httpClient.Timeout = TimeSpan.FromMinutes(5);
@@ -92,6 +92,24 @@ namespace TcpWebProxy_API
 			};
 
 			ErrorHandler = HandleHttpErrorAsync;
+		}
+
+
+		/// <summary>
+		/// BSON formatters write a request body synchronously, and Mono's request stream blocks a
+		/// pool thread on each flush until the write completes on another. Under concurrent calls
+		/// that starves the thread pool for seconds, so each body is first serialized into memory.
+		/// </summary>
+		protected class BufferingHandler : DelegatingHandler
+		{
+			public BufferingHandler() : base(new HttpClientHandler()) { }
+
+			protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, System.Threading.CancellationToken cancellationToken)
+			{
+				if (request.Content != null)
+					await request.Content.LoadIntoBufferAsync();
+				return await base.SendAsync(request, cancellationToken);
+			}
 		}
 
 

@@ -6,6 +6,7 @@ using System.Security;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Xml.Linq;
+using System.Xml.Serialization;
 
 using CmnGeneral;
 using TaskExtensions = CmnGeneral.TaskExtensions;
@@ -73,6 +74,41 @@ namespace Tests
             stream.Position = 0;
             ex = Assert.Throws<Archive.Exception>(() => { string value; new Archive(stream, Archive.MODE.LOAD).Read(out value); });
             Assert.Equal(Archive.Exception.CAUSE.END_OF_FILE, ex.m_eCause);
+        }
+
+        /// <summary>
+        /// Hands out at most three bytes a read, as network and compressed streams may.
+        /// </summary>
+        class TrickleStream : MemoryStream
+        {
+            public override int Read(byte[] buffer, int offset, int count)
+            {
+                return base.Read(buffer, offset, Math.Min(count, 3));
+            }
+        }
+
+        [Fact]
+        public void LoadsFromStreamsThatReturnFewerBytesThanAsked()
+        {
+            var stream = new TrickleStream();
+            var ar = new Archive(stream, Archive.MODE.STORE);
+            ar.Write("a longer string");
+            ar.Write(new long[] { 1, 2, 3 });
+            stream.Position = 0;
+            ar = new Archive(stream, Archive.MODE.LOAD);
+            string text;
+            var values = new long[3];
+            ar.Read(out text);
+            ar.Read(values);
+            Assert.Equal("a longer string", text);
+            Assert.Equal(new long[] { 1, 2, 3 }, values);
+
+            // Five bytes of a long: the reads stop at the end of the stream.
+            stream = new TrickleStream();
+            stream.Write(new byte[5], 0, 5);
+            stream.Position = 0;
+            ar = new Archive(stream, Archive.MODE.LOAD);
+            Assert.Equal(Archive.Exception.CAUSE.END_OF_FILE, Assert.Throws<Archive.Exception>(() => { long value; ar.Read(out value); }).m_eCause);
         }
 
         [Fact]
@@ -199,6 +235,30 @@ namespace Tests
         {
             public string Name { get; set; }
             public int Count { get; set; }
+        }
+
+        [XmlRoot(Namespace = "urn:tests")]
+        public class Setting
+        {
+            public string Name { get; set; }
+        }
+
+        [Fact]
+        public void DefaultRootNamesMatchWhatIsWritten()
+        {
+            var element = XElement.Parse("<Settings xmlns='urn:tests'><Setting><Name>speed</Name></Setting></Settings>").Elements().Single();
+            Assert.Equal("speed", element.ToObject<Setting>().Name);
+
+            string path = Path.GetTempFileName();
+            try
+            {
+                new List<int> { 1, 2, 3 }.SaveAsXml(path);
+                Assert.Equal(new[] { 1, 2, 3 }, XmlExtensions.LoadFromXml<List<int>>(path));
+            }
+            finally
+            {
+                File.Delete(path);
+            }
         }
 
         [Fact]

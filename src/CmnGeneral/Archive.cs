@@ -270,9 +270,12 @@ namespace CmnGeneral
                 throw new Archive.Exception("Incorrect byte count!");
 
             byte[] buffer = nTotalSize <= m_Buffer.Length ? m_Buffer : new byte[nTotalSize];
-            // A short read leaves the target array unchanged and raises END_OF_FILE instead of
-            // returning partial data.
-            if (RawRead(buffer, 0, nTotalSize) != nTotalSize)
+            // A stream may return fewer bytes than asked, so reading goes on until all have come.
+            // Only the end of the stream leaves the target array unchanged and raises END_OF_FILE.
+            int nReadCount = 0, nCount;
+            while (nReadCount < nTotalSize && (nCount = RawRead(buffer, nReadCount, nTotalSize - nReadCount)) > 0)
+                nReadCount += nCount;
+            if (nReadCount != nTotalSize)
                 Exception.Throw(Exception.CAUSE.END_OF_FILE, "OPL2.Archive.Read");
 
             if (!BitConverter.IsLittleEndian)

@@ -48,8 +48,8 @@ namespace CmnGeneral
 
         public static T ToObject<T>(this XElement xElement, string rootName = null, params Type[] extraTypes)
         {
-            // When no root name is given, the element's own name is used, so deserializing works
-            // whatever the element is called.
+            // When no root name is given, the element's own name is used, with its namespace, so
+            // deserializing works whatever the element is called.
             if (rootName == null)
                 rootName = xElement.Name.ToString();
             T ret;
@@ -70,8 +70,6 @@ namespace CmnGeneral
 
         public static T LoadFromXml<T>(string filePath, string rootName = null, params Type[] extraTypes)
         {
-            if (rootName == null)
-                rootName = typeof(T).Name;
             T ret;
             XmlSerializer serializer = GetXmlSerializer(typeof(T), rootName, extraTypes);
             using (var fs = File.OpenRead(filePath))
@@ -83,7 +81,8 @@ namespace CmnGeneral
 
         /// <summary>
         /// The extra types are not part of the cache key. The first call for a given type and root
-        /// name decides which extra types the cached serializer knows.
+        /// name decides which extra types the cached serializer knows. A root name may carry its
+        /// namespace in the expanded form "{namespace}name" that XName writes.
         /// </summary>
         private static XmlSerializer GetXmlSerializer(Type objectType, string rootName = null, params Type[] extraTypes)
         {
@@ -95,11 +94,12 @@ namespace CmnGeneral
             {
                 if (!m_SerializerCache.TryGetValue(serializerParams, out serializer))
                 {
+                    XName root = serializerParams.Name == null ? null : XName.Get(serializerParams.Name);
                     serializer = new XmlSerializer(
                         serializerParams.ObjectType,
                         null, // override
                         extraTypes,
-                        serializerParams.Name == null ? null : new XmlRootAttribute(serializerParams.Name),
+                        root == null ? null : new XmlRootAttribute(root.LocalName) { Namespace = root.NamespaceName },
                         null); // defaultNamespace
                     m_SerializerCache[serializerParams] = serializer;
                 }

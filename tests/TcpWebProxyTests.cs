@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -175,6 +176,26 @@ namespace Tests
                 }
             });
             return ((IPEndPoint)listener.LocalEndpoint).Port;
+        }
+    }
+
+    /// <summary>
+    /// Forwards a TCP connection through the proxy with a short receive timeout, as ServerHandler
+    /// does with its five minutes.
+    /// </summary>
+    class ShortTimeoutHandler : TcpClientHandler
+    {
+        public ShortTimeoutHandler(string proxyEndpoint, Guid socketID, TcpClient tcpClient)
+            : base(proxyEndpoint, "short timeout")
+        {
+            m_SocketID = socketID;
+            m_TcpClient = tcpClient;
+            m_TcpClient.ReceiveTimeout = 500;
+        }
+
+        public Task Start()
+        {
+            return StartAsync();
         }
     }
 
@@ -417,6 +438,54 @@ namespace Tests
                 socket.Dispose();
                 Assert.Throws<ObjectDisposedException>(() => socket.Recv(buffer));
             }
+        }
+
+        [Fact]
+        public async Task ProxySocketKeepsWhatOutgrowsItsQueueAndEndsWhenItCannotConnect()
+        {
+            var echo = new EchoServer();
+            using (new ServerConnector(m_Servers.OpenUrl, "bulk", echo.Port, "127.0.0.1"))
+            {
+                await PublishAsync("bulk", echo.Port);
+                var socket = new ProxySocket(m_Servers.OpenUrl, "bulk", echo.Port);
+                // More than the receive queue holds comes back before it is read, and less than
+                // both queues hold, so every send is taken.
+                var data = new byte[60000];
+                new Random(1).NextBytes(data);
+                for (int sent = 0; sent < data.Length; Thread.Sleep(10))
+                    sent += socket.Send(data, sent, data.Length - sent);
+                Thread.Sleep(2000);
+                var received = new MemoryStream();
+                var buffer = new byte[4096];
+                int count;
+                while (received.Length < data.Length && (count = socket.Recv(buffer, 0, -1, 30000)) > 0)
+                    received.Write(buffer, 0, count);
+                Assert.Equal(data, received.ToArray());
+                socket.Dispose();
+            }
+
+            var watch = Stopwatch.StartNew();
+            var nowhere = new ProxySocket(m_Servers.OpenUrl, "nobody", 1);
+            Assert.Throws<ObjectDisposedException>(() => nowhere.Recv(new byte[10], 0, -1, 30000));
+            Assert.InRange(watch.ElapsedMilliseconds, 0, 20000);
+        }
+
+        [Fact]
+        public async Task ASilentConnectionEndsAfterItsReceiveTimeout()
+        {
+            var closed = new TaskCompletionSource<int>();
+            int port = EchoServer.Serve(async client => closed.TrySetResult(await client.GetStream().ReadAsync(new byte[1], 0, 1)));
+            var proxy = new TcpWebProxyClient(m_Servers.OpenUrl);
+            var accept = proxy.AcceptAsync("silent", port);
+            await PublishAsync("silent", port);
+            var socketID = await proxy.ConnectAsync(new Listener() { Description = "silent", Port = port });
+            await new ShortTimeoutHandler(m_Servers.OpenUrl, await accept, new TcpClient("127.0.0.1", port)).Start();
+
+            Assert.Same(closed.Task, await Task.WhenAny(closed.Task, Task.Delay(30000)));
+            Assert.Equal(0, closed.Task.Result);
+            var packet = await proxy.ReceiveAsync(socketID);
+            Assert.Null(packet.Data);
+            Assert.NotEqual(0u, packet.Sequence);
         }
     }
 }

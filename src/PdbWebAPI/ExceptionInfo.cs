@@ -13,7 +13,7 @@ namespace PdbWebAPI
         public ExceptionInfo(Exception ex) : base(ex.Data.Count + 5)
         {
             foreach (var key in ex.Data.Keys)
-                this[key.ToString()] = ex.Data[key].ToString();
+                this[key.ToString()] = ex.Data[key]?.ToString();
             // The fixed fields are written after Data, so they overwrite any Data entry with the
             // same name.
             this["HelpLink"] = ex.HelpLink;

@@ -41,6 +41,11 @@ namespace TcpWebProxy_Client
     /// Dispose faults it.
     /// </summary>
     protected TaskCompletionSource<Object> m_SendDataAvailable;
+    /// <summary>
+    /// The forwarding loop's wait for room in m_RecvQueue. Recv and FlushInput complete it and
+    /// Dispose faults it.
+    /// </summary>
+    protected TaskCompletionSource<Object> m_RecvSpaceAvailable;
 
     public int BytesToSend { get { lock(m_SendQueue) return m_SendQueue.ContentLength; } }
     public int TargetPort { get { return m_TargetPort; } }
@@ -64,8 +69,12 @@ namespace TcpWebProxy_Client
       m_TargetPort = targetPort;
 
       // Connect and forwarding start in the background. Until then, Send only queues data and Recv
-      // blocks until data arrives.
-      StartAsync(); // fire and forget
+      // blocks until data arrives. If they fail, the socket is disposed, so Recv throws
+      // ObjectDisposedException.
+      StartAsync().ContinueWith(t => {
+        DebugHelp.StdException(log, t.Exception, "[{0}] Unable to start", m_HandlerName);
+        Dispose();
+      }, TaskContinuationOptions.OnlyOnFaulted);
     }
     //******************************************************
     /// <summary>
@@ -85,6 +94,8 @@ namespace TcpWebProxy_Client
             m_RecvDataAvailable.Dispose();
             m_RecvDataAvailable = null;
           }
+          if(m_RecvSpaceAvailable != null)
+            m_RecvSpaceAvailable.TrySetException(new ObjectDisposedException("ProxySocket"));
         }
 
         lock(m_SendQueue)
@@ -108,10 +119,12 @@ namespace TcpWebProxy_Client
     protected int GetRecvData(byte[] buffer, int offset, int count)
     {
       // Callers must hold the m_RecvQueue lock. The event is reset once the queue is drained, so
-      // the next Recv blocks.
+      // the next Recv blocks. The room made wakes a delivery waiting for it.
       int result = m_RecvQueue.Dequeue(buffer, offset, count);
       if( m_RecvQueue.Empty )
         m_RecvDataAvailable.Reset();
+      if( m_RecvSpaceAvailable != null )
+        m_RecvSpaceAvailable.TrySetResult(null);
       return result;
     } // end of GetRecvData()
     //******************************************************
@@ -210,6 +223,8 @@ namespace TcpWebProxy_Client
 
         m_RecvQueue.Clear();
         m_RecvDataAvailable.Reset(); // wait will be satisfied on next receive data
+        if( m_RecvSpaceAvailable != null )
+          m_RecvSpaceAvailable.TrySetResult(null);
       }
     } // end of FlushInput()
     //****************************************************************************
@@ -291,16 +306,29 @@ namespace TcpWebProxy_Client
 
         return result;
       };
-      // Delivered blocks are appended to the receive queue and wake any waiting Recv. The write
-      // completes immediately.
-      m_LocalWriteAsync = (buffer) => {
-        lock(m_RecvQueue)
+      // Delivered blocks are appended to the receive queue and wake any waiting Recv. What doesn't
+      // fit waits until Recv or FlushInput makes room, so the loop takes no more from the proxy.
+      m_LocalWriteAsync = async (buffer) => {
+        int offset = 0;
+        while( true )
         {
-          m_RecvQueue.Enqueue(buffer, 0, -1);
-          m_RecvDataAvailable.Set();
-        }
+          Task recvSpaceAvailable;
+          lock(m_RecvQueue)
+          {
+            if( m_RecvDataAvailable == null )
+              throw new ObjectDisposedException("ProxySocket");
+            offset += m_RecvQueue.Enqueue(buffer, offset, buffer.Length - offset);
+            m_RecvDataAvailable.Set();
+            if( offset == buffer.Length )
+              return;
+            m_RecvSpaceAvailable = new TaskCompletionSource<Object>(
+              TaskCreationOptions.RunContinuationsAsynchronously);
+            recvSpaceAvailable = m_RecvSpaceAvailable.Task;
+          }
 
-        return Task.FromResult(0);
+          // The await is outside the lock so Recv can take the lock to complete the waiter.
+          await recvSpaceAvailable;
+        }
       };
 
       await base.StartAsync();

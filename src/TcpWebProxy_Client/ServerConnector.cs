@@ -188,6 +188,8 @@ namespace TcpWebProxy_Client
           }
         }
       }
+      if( proxyClient != null )
+        proxyClient.Dispose();
     } // end of PollingLoopAsync()
     //****************************************************************************
     /// logger for all logging in this class

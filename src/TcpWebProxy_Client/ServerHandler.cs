@@ -71,8 +71,9 @@ namespace TcpWebProxy_Client
       }
       // 5 minute timeout
       m_TcpClient.ReceiveTimeout = 5 * 60 * 1000;
-      // The timeout set above is 5 * 60 * 1000 = 300,000 ms. The new keyword hides the base
-      // method, so this version runs only when called through a ServerHandler reference.
+      // The timeout set above is 5 * 60 * 1000 = 300,000 ms, and the base applies it to its
+      // asynchronous reads. The new keyword hides the base method, so this version runs only when
+      // called through a ServerHandler reference.
       return base.StartAsync();
     } // end of StartAsync()
     //****************************************************************************

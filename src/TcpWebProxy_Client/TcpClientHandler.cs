@@ -1,6 +1,7 @@
 using System;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Threading;
 using System.Threading.Tasks;
 
 using log4net;
@@ -72,9 +73,20 @@ namespace TcpWebProxy_Client
       byte[] tcpBuffer = new byte[64 * 1024];
       // m_TcpClient must already be connected here, or GetStream throws.
       m_Stream = m_TcpClient.GetStream();
+      // ReceiveTimeout covers only synchronous reads, so it is applied to each read here; 0 means
+      // no timeout. A read that times out ends the connection like a failed one.
+      int receiveTimeout = m_TcpClient.ReceiveTimeout;
       m_LocalReadAsync = async () => {
-        int count = await m_Stream.ReadAsync(
+        var read = m_Stream.ReadAsync(
           tcpBuffer, 0, tcpBuffer.Length);
+        using( var timeout = new CancellationTokenSource() )
+        {
+          if( receiveTimeout > 0 &&
+            await Task.WhenAny(read, Task.Delay(receiveTimeout, timeout.Token)) != read )
+            throw new TimeoutException("No data from the TCP connection in time");
+          timeout.Cancel();
+        }
+        int count = await read;
         var result = new Packet();
         // A read of 0 bytes is end of stream, and null Data tells the loop the local side closed.
         if(count > 0)

@@ -56,7 +56,10 @@ namespace Tests
             Assert.Equal(5, server.GetPendingMessageSize());
             Assert.Equal("first", ReadText(server, 100));
             Assert.Equal(7, server.GetPendingMessageSize());
-            Assert.Equal(234, Assert.Throws<IOException>(() => ReadText(server, 3)).HResult);
+            // A shorter read takes the message's first part, and the rest stays for the next read.
+            Assert.Equal("sec", ReadText(server, 3));
+            Assert.Equal(4, server.GetPendingMessageSize());
+            Assert.Equal("ond!", ReadText(server, 100));
 
             WriteText(server, "reply");
             Assert.Equal("reply", ReadText(client, 100));
@@ -106,7 +109,7 @@ namespace Tests
             var first = new NamedPipeClientStreamEnh(name, true);
             Assert.True(server.WaitForConnection(5000));
             server.DisconnectClient();
-            Assert.Throws<IOException>(() => ReadText(first, 10));
+            Assert.Equal("", ReadText(first, 10));
 
             var second = new NamedPipeClientStreamEnh(name, true);
             Assert.True(server.WaitForConnection(5000));
@@ -122,8 +125,11 @@ namespace Tests
             var client = new NamedPipeClientStreamEnh(name, true);
             Assert.True(server.WaitForConnection(5000));
             server.ReadTimeout = 5000;
+            WriteText(client, "bye");
             client.Dispose();
-            Assert.Throws<IOException>(() => ReadText(server, 10));
+            // What was sent still comes, then the end of the stream.
+            Assert.Equal("bye", ReadText(server, 10));
+            Assert.Equal("", ReadText(server, 10));
             server.Dispose();
             Assert.Throws<Exception>(() => new NamedPipeClientStreamEnh(name, true));
         }

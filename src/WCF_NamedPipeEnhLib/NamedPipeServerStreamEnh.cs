@@ -45,6 +45,13 @@ namespace WCF_NamedPipeEnhLib
         private static extern bool CancelIo(IntPtr hFile);
 
         [DllImport("kernel32.dll", SetLastError = true)]
+        private static extern bool GetOverlappedResult(
+            IntPtr hFile,
+            ref NativeOverlapped lpOverlapped,
+            out int lpNumberOfBytesTransferred,
+            bool bWait);
+
+        [DllImport("kernel32.dll", SetLastError = true)]
         private static extern bool CloseHandle(IntPtr hObject);
 
         [DllImport("kernel32.dll", SetLastError = true)]
@@ -63,7 +70,7 @@ namespace WCF_NamedPipeEnhLib
 #pragma warning disable CS0169 // The field 'NamedPipeServerStreamEnh.NativeOverlapped.InternalHigh' is never used
         /// <summary>
         /// Must keep the native OVERLAPPED layout field for field, since it is passed by ref to
-        /// ConnectNamedPipe.
+        /// ConnectNamedPipe and GetOverlappedResult.
         /// </summary>
         private struct NativeOverlapped
         {
@@ -152,8 +159,10 @@ namespace WCF_NamedPipeEnhLib
             ThrowIfNotOpen();
 
             // The overlapped struct is a local passed by ref, so the kernel must be done with it
-            // before this method returns; the finally block's CancelIo covers that.
+            // before this method returns; the finally block cancels a pending connect and waits
+            // for it to end.
             NativeOverlapped overlapped = new NativeOverlapped();
+            bool bPending = false;
             try
             {
                 // Manual-reset, initially unsignalled, so the event stays signalled once the
@@ -180,22 +189,24 @@ namespace WCF_NamedPipeEnhLib
                 }
                 else if (ioResult == ERROR_IO_PENDING || ioResult == ERROR_PIPE_LISTENING)
                 {
+                    bPending = ioResult == ERROR_IO_PENDING;
+
                     // wait for the event handle to be signalled or the timeout to elapse,
                     // you should enforce a domain & path check before impersonating the client
 
-                    WaitForSingleObject(overlapped.EventHandle,(uint)(timeoutMs < 0 ? 0xffffffff : (uint)timeoutMs));
+                    uint waitResult = WaitForSingleObject(overlapped.EventHandle,(uint)(timeoutMs < 0 ? 0xffffffff : (uint)timeoutMs));
 
-                    // The wait result is not checked; completion is read from the overlapped
-                    // status instead, so a timeout and a finished connect are told apart here.
+                    // Completion is read from the overlapped status, so a timeout and a finished
+                    // connect are told apart here.
                     if (HasOverlappedIoCompleted(ref overlapped))
                     {
                         rc = true;
                     }
                     else
                     {
-                        // This reads the last error left by WaitForSingleObject, not a fresh
-                        // connect status.
-                        ioResult = Marshal.GetLastWin32Error();
+                        // A wait that timed out leaves the connect pending; WaitForSingleObject
+                        // sets no error then, so the last error is read only after a failed wait.
+                        ioResult = (waitResult == WAIT_TIMEOUT) ? ERROR_IO_PENDING : Marshal.GetLastWin32Error();
                         if (ioResult == ERROR_IO_PENDING)
                         {
                             rc = false;
@@ -225,10 +236,14 @@ namespace WCF_NamedPipeEnhLib
             finally
             {
                 // CancelIo runs even after a successful connect; it only cancels I/O still pending
-                // on this thread for the handle.
+                // on this thread for the handle. A connect that was pending is waited for.
                 if (overlapped.EventHandle != IntPtr.Zero)
                 {
                     CancelIo(m_hPipe);
+                    if (bPending)
+                    {
+                        GetOverlappedResult(m_hPipe, ref overlapped, out _, true);
+                    }
                     CloseHandle(overlapped.EventHandle);
                     overlapped.EventHandle = IntPtr.Zero;
                 }
@@ -280,10 +295,10 @@ namespace WCF_NamedPipeEnhLib
         private bool HasOverlappedIoCompleted(ref NativeOverlapped lpOverlapped)
         {
             // Only the low 32 bits of Internal hold the status, so the cast truncates on 64-bit
-            // without an overflow check.
+            // without an overflow check; IntPtr's own conversion to int would check it.
             unchecked
             {
-                return STATUS_PENDING != (int)lpOverlapped.Internal;
+                return STATUS_PENDING != (int)lpOverlapped.Internal.ToInt64();
             }
         }
 

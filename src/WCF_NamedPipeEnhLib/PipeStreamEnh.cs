@@ -87,7 +87,7 @@ namespace WCF_NamedPipeEnhLib
             uint nOutBufferSize,
             uint nInBufferSize,
             uint nDefaultTimeOut,
-            ref SECURITY_ATTRIBUTES lpSecurityAttributes);
+            SECURITY_ATTRIBUTES lpSecurityAttributes);
 
 
         /// <summary>
@@ -121,8 +121,7 @@ namespace WCF_NamedPipeEnhLib
         private static extern bool FlushFileBuffers(IntPtr hFile);
 
         /// <summary>
-        /// A class, so passing null means "no attributes"; CreateNamedPipe takes it by ref, while
-        /// CreateFile takes it by value.
+        /// A class, so passing it by value passes a pointer to it, and null means "no attributes".
         /// </summary>
         [StructLayout(LayoutKind.Sequential)]
         private class SECURITY_ATTRIBUTES
@@ -366,6 +365,7 @@ namespace WCF_NamedPipeEnhLib
                 try
                 {
                     NativeOverlapped overlapped = new NativeOverlapped();
+                    bool bPending = false;
 
                     overlapped.EventHandle = CreateEvent(IntPtr.Zero, true, false, null);
 
@@ -376,15 +376,22 @@ namespace WCF_NamedPipeEnhLib
 
                     try
                     {
-                        // A synchronous success fills rc directly; in message mode a message
-                        // longer than count fails with ERROR_MORE_DATA and becomes an IOException.
+                        // A synchronous success fills rc directly. In message mode a message
+                        // longer than count fails with ERROR_MORE_DATA: its first count bytes are
+                        // read, GetOverlappedResult below tells how many, and the rest stays for
+                        // the next read. A closed peer is the end of the stream, and gives 0.
                         if (!ReadFile(m_hPipe, hBuffer, count, out rc, ref overlapped))
                         {
                             int ioResult = Marshal.GetLastWin32Error();
-                            if (ioResult != ERROR_IO_PENDING)
+                            if (ioResult == ERROR_BROKEN_PIPE)
+                            {
+                                return 0;
+                            }
+                            if (ioResult != ERROR_IO_PENDING && ioResult != ERROR_MORE_DATA)
                             {
                                 throw new IOException("Error reading from pipe!", ioResult);
                             }
+                            bPending = ioResult == ERROR_IO_PENDING;
 
                             // The wait uses ReadTimeout in ms; a timeout throws, and the finally
                             // block then cancels the pending read.
@@ -402,7 +409,11 @@ namespace WCF_NamedPipeEnhLib
                                 {
                                     throw new TimeoutException();
                                 }
-                                else
+                                else if (ioResult == ERROR_BROKEN_PIPE)
+                                {
+                                    return 0;
+                                }
+                                else if (ioResult != ERROR_MORE_DATA)
                                 {
                                     throw new IOException("Error reading from pipe!", ioResult);
                                 }
@@ -412,11 +423,16 @@ namespace WCF_NamedPipeEnhLib
                     }
                     finally
                     {
-                        // CancelIo runs before the event is closed and the buffer freed, so the
-                        // kernel never writes into freed memory after this returns.
+                        // A pending read is cancelled and waited for before the event is closed
+                        // and the buffer freed, so the kernel never writes into freed memory after
+                        // this returns.
                         if (overlapped.EventHandle != IntPtr.Zero)
                         {
                             CancelIo(m_hPipe);
+                            if (bPending)
+                            {
+                                GetOverlappedResult(m_hPipe, ref overlapped, out _, true);
+                            }
                             CloseHandle(overlapped.EventHandle);
                             overlapped.EventHandle = IntPtr.Zero;
                         }
@@ -463,6 +479,7 @@ namespace WCF_NamedPipeEnhLib
                     Marshal.Copy(buffer, offset, hBuffer, count);
 
                     NativeOverlapped overlapped = new NativeOverlapped();
+                    bool bPending = false;
 
                     overlapped.EventHandle = CreateEvent(IntPtr.Zero, true, false, null);
 
@@ -481,6 +498,7 @@ namespace WCF_NamedPipeEnhLib
                             {
                                 throw new IOException("Error writing to pipe!", ioResult);
                             }
+                            bPending = true;
 
                             if (WaitForSingleObject(overlapped.EventHandle, m_WriteTimeoutMs) == WAIT_TIMEOUT)
                             {
@@ -503,9 +521,14 @@ namespace WCF_NamedPipeEnhLib
                     }
                     finally
                     {
+                        // As in Read, a pending write is cancelled and waited for first.
                         if (overlapped.EventHandle != IntPtr.Zero)
                         {
                             CancelIo(m_hPipe);
+                            if (bPending)
+                            {
+                                GetOverlappedResult(m_hPipe, ref overlapped, out _, true);
+                            }
                             CloseHandle(overlapped.EventHandle);
                             overlapped.EventHandle = IntPtr.Zero;
                         }
@@ -593,8 +616,8 @@ namespace WCF_NamedPipeEnhLib
             if (security != null)
             {
                 byte[] sd = security.GetSecurityDescriptorBinaryForm();
-                // This native copy of the descriptor is freed only on failure; after success it
-                // stays allocated.
+                // This native copy of the descriptor is needed only while the pipe is created or
+                // opened, and is freed right after.
                 IntPtr pSd = Marshal.AllocHGlobal(sd.Length);
                 try
                 {
@@ -619,7 +642,8 @@ namespace WCF_NamedPipeEnhLib
             {
                 // The default timeout of 0 uses the system's 50 ms default; outBufSize and
                 // inBufSize follow the native argument order.
-                m_hPipe = CreateNamedPipe(pipeName, (uint)PipeAccess.PIPE_ACCESS_DUPLEX | (uint)FileFlags.FILE_FLAG_OVERLAPPED, mode, PIPE_UNLIMITED_INSTANCES, (uint)outBufSize, (uint)inBufSize, 0, ref secAttribs);
+                m_hPipe = CreateNamedPipe(pipeName, (uint)PipeAccess.PIPE_ACCESS_DUPLEX | (uint)FileFlags.FILE_FLAG_OVERLAPPED, mode, PIPE_UNLIMITED_INSTANCES, (uint)outBufSize, (uint)inBufSize, 0, secAttribs);
+                Marshal.FreeHGlobal(secInfo.lpSecurityDescriptor);
             }
             else
             {
@@ -639,6 +663,7 @@ namespace WCF_NamedPipeEnhLib
                     Thread.Sleep(50);
                 }
                 while (m_hPipe == PipeStreamEnh.INVALID_HANDLE_VALUE && Marshal.GetLastWin32Error() == PipeStreamEnh.ERROR_PIPE_BUSY);
+                Marshal.FreeHGlobal(secInfo.lpSecurityDescriptor);
 
                 if (bMessageMode && m_hPipe != PipeStreamEnh.INVALID_HANDLE_VALUE)
                 {
@@ -646,18 +671,21 @@ namespace WCF_NamedPipeEnhLib
                     if (!SetNamedPipeHandleState(m_hPipe, ref flags, IntPtr.Zero, IntPtr.Zero))
                     {
                         // On failure the handle is closed and reset to Zero so the object stays
-                        // unopened and the finalizer does not close it again.
+                        // unopened and the finalizer does not close it again. The error is read
+                        // before CloseHandle can change it.
+                        int ioResult = Marshal.GetLastWin32Error();
                         CloseHandle(m_hPipe);
                         m_hPipe = IntPtr.Zero;
-                        throw new Exception(string.Format("Unable to set message mode! ({0})", Marshal.GetLastWin32Error()));
+                        throw new Exception(string.Format("Unable to set message mode! ({0})", ioResult));
                     }
                 }
             }
 
-            // Both server and client failures end here. m_hPipe is left at -1, which
-            // ThrowIfNotOpen does not detect.
+            // Both server and client failures end here. m_hPipe goes back to Zero, so the object
+            // stays unopened.
             if (INVALID_HANDLE_VALUE == m_hPipe)
             {
+                m_hPipe = IntPtr.Zero;
                 throw new Exception(string.Format("Failed to open pipe! ({0})", Marshal.GetLastWin32Error()));
             }
         }

@@ -85,6 +85,9 @@ namespace WCF_NamedPipeEnhTransportLib
             int count = stream.Read(buffer, 0, maxMessageSize);
             if (count == 0)
                 throw new IOException("The pipe was closed!");
+            // A longer message fills the buffer, and its rest waits in the pipe.
+            if (count == maxMessageSize && stream.GetPendingMessageSize() > 0)
+                throw new IOException(string.Format("The message is larger than {0} bytes!", maxMessageSize));
             return encoder.ReadMessage(new ArraySegment<byte>(buffer, 0, count), bufferManager);
         }
 

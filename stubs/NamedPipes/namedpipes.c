@@ -3,7 +3,8 @@
  * A small native library with exactly the functions that WCF_NamedPipeEnhLib imports, doing the
  * real work over Unix domain sockets in Linux's abstract namespace: \\.\pipe\NAME is the socket
  * "pdbpipe:NAME", message mode is SOCK_SEQPACKET and byte mode SOCK_STREAM. All server instances
- * of one name in a process share one listening socket, and each takes one client.
+ * of one name in a process share one listening socket, and each takes one client. As on Windows, a
+ * message longer than a read goes out over the following reads, with ERROR_MORE_DATA until its end.
  *
  * Overlapped I/O is done the simple way the callers allow: an operation that can't finish at once
  * is kept on its event, and finishes while WaitForSingleObject (or GetOverlappedResult with bWait)
@@ -16,6 +17,7 @@
 #include <pthread.h>
 #include <stddef.h>
 #include <stdint.h>
+#include <stdlib.h>
 #include <string.h>
 #include <sys/ioctl.h>
 #include <sys/socket.h>
@@ -41,6 +43,7 @@ typedef struct {
 #define WAIT_TIMEOUT 258u
 #define STATUS_PENDING 259u
 #define STATUS_PIPE_BROKEN 0xC000014Bu
+#define STATUS_BUFFER_OVERFLOW 0x80000005u
 #define PIPE_TYPE_MESSAGE 4u
 #define PIPE_READMODE_MESSAGE 2u
 
@@ -79,6 +82,9 @@ typedef struct {
     int listener;        /* server: index into g_listeners */
     int signaled;        /* event */
     OP op;               /* event: the operation waiting on it */
+    char *rest;          /* message pipe: a message that reads have not taken whole yet */
+    DWORD restLen;
+    DWORD restOff;
 } OBJ;
 
 typedef struct {
@@ -166,12 +172,25 @@ static int try_op(OP *op)
     }
     if (op->kind == OP_READ) {
         if (pipe->message) {
-            /* The whole next message must fit; otherwise it stays for a larger read. */
-            ssize_t size = recv(pipe->fd, NULL, 0, MSG_PEEK | MSG_TRUNC | MSG_DONTWAIT);
+            /* A message longer than the read is taken whole, and its parts go out in turn. */
+            ssize_t size = pipe->rest ? 0 : recv(pipe->fd, NULL, 0, MSG_PEEK | MSG_TRUNC | MSG_DONTWAIT);
             if (size < 0 && (errno == EAGAIN || errno == EWOULDBLOCK))
                 return 0;
             if (size > (ssize_t)op->len) {
-                op->err = ERROR_MORE_DATA;
+                pipe->rest = malloc((size_t)size);
+                pipe->restLen = (DWORD)recv(pipe->fd, pipe->rest, (size_t)size, MSG_DONTWAIT);
+                pipe->restOff = 0;
+            }
+            if (pipe->rest) {
+                op->bytes = pipe->restLen - pipe->restOff < op->len ? pipe->restLen - pipe->restOff : op->len;
+                memcpy(op->buf, pipe->rest + pipe->restOff, op->bytes);
+                pipe->restOff += op->bytes;
+                if (pipe->restOff < pipe->restLen)
+                    op->err = ERROR_MORE_DATA;
+                else {
+                    free(pipe->rest);
+                    pipe->rest = NULL;
+                }
                 return 1;
             }
         }
@@ -201,7 +220,7 @@ static int try_op(OP *op)
 static void finish_op(OBJ *event)
 {
     event->op.done = 1;
-    event->op.ov->Internal = event->op.err ? STATUS_PIPE_BROKEN : 0;
+    event->op.ov->Internal = event->op.err == ERROR_MORE_DATA ? STATUS_BUFFER_OVERFLOW : event->op.err ? STATUS_PIPE_BROKEN : 0;
     event->op.ov->InternalHigh = event->op.bytes;
     event->signaled = 1;
 }
@@ -335,6 +354,8 @@ BOOL DisconnectNamedPipe(HANDLE h)
     if (pipe->fd >= 0)
         close(pipe->fd);
     pipe->fd = -1;
+    free(pipe->rest);
+    pipe->rest = NULL;
     return 1;
 }
 
@@ -418,6 +439,8 @@ BOOL GetOverlappedResult(HANDLE h, OVERLAPPED *ov, DWORD *transferred, BOOL wait
     if (event->op.kind == OP_NONE) {
         /* finished when it was started */
         *transferred = (DWORD)ov->InternalHigh;
+        if (ov->Internal == STATUS_BUFFER_OVERFLOW)
+            return fail(ERROR_MORE_DATA);
         return ov->Internal ? fail(ERROR_BROKEN_PIPE) : 1;
     }
     if (!event->op.done && !(wait && run_op(event, INFINITE)))
@@ -437,7 +460,9 @@ BOOL PeekNamedPipe(HANDLE h, void *buffer, DWORD bufferSize, DWORD *bytesRead, D
     int available = 0;
     ioctl(pipe->fd, FIONREAD, &available);
     ssize_t left = 0;
-    if (pipe->message) {
+    if (pipe->rest)
+        left = pipe->restLen - pipe->restOff;
+    else if (pipe->message) {
         left = recv(pipe->fd, NULL, 0, MSG_PEEK | MSG_TRUNC | MSG_DONTWAIT);
         if (left < 0)
             left = 0;
@@ -501,6 +526,8 @@ BOOL CloseHandle(HANDLE h)
     if (obj->fd >= 0)
         close(obj->fd);
     obj->fd = -1;
+    free(obj->rest);
+    obj->rest = NULL;
     /* Operations that other threads wait for on a closed pipe end as aborted. */
     for (int e = 0; e < MAX_HANDLES; e++)
         if (g_objs[e].type == T_EVENT && g_objs[e].op.kind != OP_NONE && !g_objs[e].op.done && g_objs[e].op.pipe == i) {

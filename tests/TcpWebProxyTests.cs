@@ -435,19 +435,7 @@ namespace Tests
                 Thread.Sleep(2000);
                 socket.FlushInput();
                 Assert.Equal(0, socket.Recv(buffer, 0, -1, 200));
-                socket.Dispose();
-                Assert.Throws<ObjectDisposedException>(() => socket.Recv(buffer));
-            }
-        }
 
-        [Fact]
-        public async Task ProxySocketKeepsWhatOutgrowsItsQueueAndEndsWhenItCannotConnect()
-        {
-            var echo = new EchoServer();
-            using (new ServerConnector(m_Servers.OpenUrl, "bulk", echo.Port, "127.0.0.1"))
-            {
-                await PublishAsync("bulk", echo.Port);
-                var socket = new ProxySocket(m_Servers.OpenUrl, "bulk", echo.Port);
                 // More than the receive queue holds comes back before it is read, and less than
                 // both queues hold, so every send is taken.
                 var data = new byte[60000];
@@ -455,15 +443,16 @@ namespace Tests
                 for (int sent = 0; sent < data.Length; Thread.Sleep(10))
                     sent += socket.Send(data, sent, data.Length - sent);
                 Thread.Sleep(2000);
-                var received = new MemoryStream();
-                var buffer = new byte[4096];
-                int count;
-                while (received.Length < data.Length && (count = socket.Recv(buffer, 0, -1, 30000)) > 0)
-                    received.Write(buffer, 0, count);
-                Assert.Equal(data, received.ToArray());
+                var echoed = new MemoryStream();
+                int read;
+                while (echoed.Length < data.Length && (read = socket.Recv(buffer, 0, -1, 30000)) > 0)
+                    echoed.Write(buffer, 0, read);
+                Assert.Equal(data, echoed.ToArray());
                 socket.Dispose();
+                Assert.Throws<ObjectDisposedException>(() => socket.Recv(buffer));
             }
 
+            // A socket that can't reach its target is disposed, and Recv says so at once.
             var watch = Stopwatch.StartNew();
             var nowhere = new ProxySocket(m_Servers.OpenUrl, "nobody", 1);
             Assert.Throws<ObjectDisposedException>(() => nowhere.Recv(new byte[10], 0, -1, 30000));

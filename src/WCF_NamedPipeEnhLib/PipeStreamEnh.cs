@@ -616,8 +616,8 @@ namespace WCF_NamedPipeEnhLib
             if (security != null)
             {
                 byte[] sd = security.GetSecurityDescriptorBinaryForm();
-                // This native copy of the descriptor is needed only while the pipe is created or
-                // opened, and is freed right after.
+                // This native copy of the descriptor is freed only on failure; after success it
+                // stays allocated.
                 IntPtr pSd = Marshal.AllocHGlobal(sd.Length);
                 try
                 {
@@ -643,7 +643,6 @@ namespace WCF_NamedPipeEnhLib
                 // The default timeout of 0 uses the system's 50 ms default; outBufSize and
                 // inBufSize follow the native argument order.
                 m_hPipe = CreateNamedPipe(pipeName, (uint)PipeAccess.PIPE_ACCESS_DUPLEX | (uint)FileFlags.FILE_FLAG_OVERLAPPED, mode, PIPE_UNLIMITED_INSTANCES, (uint)outBufSize, (uint)inBufSize, 0, secAttribs);
-                Marshal.FreeHGlobal(secInfo.lpSecurityDescriptor);
             }
             else
             {
@@ -663,7 +662,6 @@ namespace WCF_NamedPipeEnhLib
                     Thread.Sleep(50);
                 }
                 while (m_hPipe == PipeStreamEnh.INVALID_HANDLE_VALUE && Marshal.GetLastWin32Error() == PipeStreamEnh.ERROR_PIPE_BUSY);
-                Marshal.FreeHGlobal(secInfo.lpSecurityDescriptor);
 
                 if (bMessageMode && m_hPipe != PipeStreamEnh.INVALID_HANDLE_VALUE)
                 {

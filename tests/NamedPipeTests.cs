@@ -41,6 +41,13 @@ namespace Tests
             var client = new NamedPipeClientStreamEnh(name, true);
             Assert.True(server.WaitForConnection(5000));
             Assert.Equal(Process.GetCurrentProcess().MainModule.FileName, server.GetClientProcessPath());
+
+            // A wait that the stream's Dispose ends on another thread connected nobody.
+            var closing = new NamedPipeServerStreamEnh(NewName(), true);
+            var wait = Task.Factory.StartNew(() => closing.WaitForConnection(10000), TaskCreationOptions.LongRunning);
+            Thread.Sleep(300);
+            closing.Dispose();
+            Assert.False(wait.Result);
         }
 
         [Fact]

@@ -197,10 +197,11 @@ namespace WCF_NamedPipeEnhLib
                     uint waitResult = WaitForSingleObject(overlapped.EventHandle,(uint)(timeoutMs < 0 ? 0xffffffff : (uint)timeoutMs));
 
                     // Completion is read from the overlapped status, so a timeout and a finished
-                    // connect are told apart here.
+                    // connect are told apart here. A connect that ended because the pipe was
+                    // closed, on another thread, did not connect.
                     if (HasOverlappedIoCompleted(ref overlapped))
                     {
-                        rc = true;
+                        rc = GetOverlappedResult(m_hPipe, ref overlapped, out _, false);
                     }
                     else
                     {

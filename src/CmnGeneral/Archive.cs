@@ -187,9 +187,8 @@ namespace CmnGeneral
         {
             // Same all-or-nothing check as RawRead: nothing is written when count exceeds the
             // remaining MaxBytes.
-            bool bExceedsLimit1 = ByteLimitEnabled && count > MaxBytes;
-            bExceedsLimit = bExceedsLimit1;
-            if (!bExceedsLimit1)
+            bExceedsLimit = ByteLimitEnabled && count > MaxBytes;
+            if (!bExceedsLimit)
             {
                 m_Stream.Write(buffer, offset, count);
                 if (ByteLimitEnabled)
@@ -314,7 +313,7 @@ namespace CmnGeneral
 
             // UTF-16 uses 2 bytes per code unit, so this is the count of chars, e.g. "ab" gives 4
             // bytes and length 2.
-            int nLength = (int)buffer.Length / 2;
+            int nLength = buffer.Length / 2;
             if (nLength < 0)
                 throw new Exception("Character count is invalid!");
 
@@ -373,9 +372,8 @@ namespace CmnGeneral
 
         public static byte[] GetBytes<T>(T Value) where T : struct
         {
-            byte[] buffer = null;
             T[] valueArray = new T[1] { Value };
-            buffer = new byte[System.Buffer.ByteLength(valueArray)];
+            byte[] buffer = new byte[System.Buffer.ByteLength(valueArray)];
             System.Buffer.BlockCopy(valueArray, 0, buffer, 0, buffer.Length);
             // Reverses the whole buffer, which matches little-endian order only for single
             // primitive values.

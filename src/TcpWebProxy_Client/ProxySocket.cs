@@ -260,7 +260,7 @@ namespace TcpWebProxy_Client
       byte[] tcpBuffer = new byte[64 * 1024];
       m_LocalReadAsync = async () => {
         Packet result = new Packet();
-        Task recvDataAvailable = null;
+        Task sendDataAvailable = null;
         lock( m_SendQueue )
         {
           // The empty check and the new waiter are made under the same lock Send uses, so data
@@ -268,7 +268,7 @@ namespace TcpWebProxy_Client
           if( m_SendQueue.Empty )
           {
             m_SendDataAvailable = new TaskCompletionSource<Object>();
-            recvDataAvailable = m_SendDataAvailable.Task;
+            sendDataAvailable = m_SendDataAvailable.Task;
           }
           else
           {
@@ -285,10 +285,10 @@ namespace TcpWebProxy_Client
         }
 
         // The await is outside the lock so Send can take the lock to complete the waiter.
-        if( recvDataAvailable != null ) // outside lock
+        if( sendDataAvailable != null ) // outside lock
         {
           // If Dispose faulted the waiter, this await throws and the loop closes the socket.
-          await recvDataAvailable;
+          await sendDataAvailable;
 
           // we assume data is now ready
           lock( m_SendQueue )

@@ -194,7 +194,7 @@ namespace WCF_NamedPipeEnhLib
                     // wait for the event handle to be signalled or the timeout to elapse,
                     // you should enforce a domain & path check before impersonating the client
 
-                    uint waitResult = WaitForSingleObject(overlapped.EventHandle,(uint)(timeoutMs < 0 ? 0xffffffff : (uint)timeoutMs));
+                    uint waitResult = WaitForSingleObject(overlapped.EventHandle,timeoutMs < 0 ? INFINITE : (uint)timeoutMs);
 
                     // Completion is read from the overlapped status, so a timeout and a finished
                     // connect are told apart here. A connect that ended because the pipe was
